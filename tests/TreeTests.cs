@@ -1,0 +1,70 @@
+using System;
+using System.Drawing;
+using System.Linq;
+using Xunit;
+
+namespace Bouquet.Tests;
+
+public class TreeTests
+{
+    [Fact]
+    public void GenerateFitsHeightAndCrownDiameter()
+    {
+        foreach (var preset in TreePreset.All)
+        {
+            var mesh = Tree.Generate(preset.Properties, 1);
+            var points = Enumerable.Range(0, mesh.Vertices.Length / 3).Select(v => v * 3).ToList();
+            Assert.Equal(preset.Properties.Height, points.Max(v => mesh.Vertices[v + 2]), 6);
+            var across = points.Max(v => Math.Sqrt(mesh.Vertices[v] * mesh.Vertices[v] + mesh.Vertices[v + 1] * mesh.Vertices[v + 1]));
+            Assert.Equal(preset.Properties.CrownDiameter, 2 * across, 1);
+        }
+    }
+
+    [Fact]
+    public void GenerateHonoursStatedCrownBaseAndTrunkDiameter()
+    {
+        var mesh = Tree.Generate(new TreeProperties { CrownBaseHeight = 4, TrunkDiameter = 0.5, TrunkKink = 0 }, 2);
+        var points = Enumerable.Range(0, mesh.Vertices.Length / 3).Select(v => (
+            Across: Math.Sqrt(Math.Pow(mesh.Vertices[v * 3], 2) + Math.Pow(mesh.Vertices[v * 3 + 1], 2)),
+            Up: mesh.Vertices[v * 3 + 2])).ToList();
+        // Round the trunk, nothing between the ground ring and the first fork, where the trunk is as thick as stated.
+        Assert.InRange(points.Where(point => point.Across < 0.5 && point.Up > 1e-9).Min(point => point.Up), 3.8, 4);
+        Assert.Equal(0.25, points.Where(point => Math.Abs(point.Up - 4) < 1e-9).Max(point => point.Across), 6);
+    }
+
+    [Fact]
+    public void BareCanopyHasNoLeaves()
+    {
+        var mesh = Tree.Generate(new TreeProperties { CanopyDensity = 0 }, 0);
+        Assert.All(mesh.Colors.Where((_, index) => index % 4 == 3), alpha => Assert.Equal(255, alpha));
+        Assert.NotEmpty(mesh.Faces);
+    }
+
+    [Fact]
+    public void SeedDecidesTheTree()
+    {
+        var properties = TreePreset.All[0].Properties;
+        Assert.Equal(Tree.Generate(properties, 3).Vertices, Tree.Generate(properties, 3).Vertices);
+        Assert.NotEqual(Tree.Generate(properties, 3).Vertices, Tree.Generate(properties, 4).Vertices);
+    }
+
+    [Fact]
+    public void PresetsReadFromTheFile()
+    {
+        var willow = TreePreset.All.Single(preset => preset.Name == "Weeping Willow");
+        Assert.Equal("Weeping Willow", willow.Properties.Name);
+        Assert.Equal(0.45, willow.Properties.DropAmount);
+        Assert.Equal(Color.FromArgb(0x6E, 0x62, 0x50), willow.Properties.BarkColor);
+        Assert.Equal(new TreeProperties().ClimbRate, willow.Properties.ClimbRate);
+    }
+
+    [Fact]
+    public void FindTakesEitherNameAndListsTheOffer()
+    {
+        Assert.Equal("English Oak", TreePreset.Find("  QUERCUS robur ").Preset!.Name);
+        Assert.Equal("Weeping Willow", TreePreset.Find("weeping willow").Preset!.Name);
+        var (preset, error) = TreePreset.Find("Baobab");
+        Assert.Null(preset);
+        Assert.All(TreePreset.All, offered => Assert.Contains(offered.Name, error));
+    }
+}
