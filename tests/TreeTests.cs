@@ -53,7 +53,7 @@ public class TreeTests
     {
         var willow = TreePreset.All.Single(preset => preset.Name == "Weeping Willow");
         Assert.Equal("Weeping Willow", willow.Properties.Name);
-        Assert.Equal(0.45, willow.Properties.DropAmount);
+        Assert.Equal(0.3, willow.Properties.DropAmount);
         Assert.Equal(Color.FromArgb(0x6E, 0x62, 0x50), willow.Properties.BarkColor);
         Assert.Equal(new TreeProperties().ClimbRate, willow.Properties.ClimbRate);
     }
