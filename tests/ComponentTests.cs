@@ -71,8 +71,8 @@ public class ComponentTests
             Assert.Null(tree.RuntimeError);
             var mesh = Assert.IsType<Mesh>(Assert.Single(tree.Params.Output[0].VolatileData));
             Assert.Equal(mesh.Vertices.Count, mesh.VertexColors.Count);
-            Assert.InRange(mesh.GetBoundingBox(true).Max.Z - 3, TreePreset.All[0].Properties.Height * 1000 - 1,
-                TreePreset.All[0].Properties.Height * 1000 + 1);
+            var height = TreePreset.All[0].Properties.Height * 1000;
+            Assert.InRange(mesh.GetBoundingBox(true).Max.Z - 3, height - 1, height + 1);
             Assert.Equal(TreePreset.All[0].Name, tree.Message);
         }
         finally

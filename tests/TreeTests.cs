@@ -7,26 +7,27 @@ namespace Bouquet.Tests;
 
 public class TreeTests
 {
+    /// <summary>Each vertex's distance from the plane's Z axis and its height</summary>
+    static (double Across, double Up)[] Points(TreeMesh mesh) =>
+        Enumerable.Range(0, mesh.Vertices.Length / 3).Select(v => (
+            Math.Sqrt(Math.Pow(mesh.Vertices[v * 3], 2) + Math.Pow(mesh.Vertices[v * 3 + 1], 2)),
+            mesh.Vertices[v * 3 + 2])).ToArray();
+
     [Fact]
     public void GenerateFitsHeightAndCrownDiameter()
     {
         foreach (var preset in TreePreset.All)
         {
-            var mesh = Tree.Generate(preset.Properties, 1);
-            var points = Enumerable.Range(0, mesh.Vertices.Length / 3).Select(v => v * 3).ToList();
-            Assert.Equal(preset.Properties.Height, points.Max(v => mesh.Vertices[v + 2]), 6);
-            var across = points.Max(v => Math.Sqrt(mesh.Vertices[v] * mesh.Vertices[v] + mesh.Vertices[v + 1] * mesh.Vertices[v + 1]));
-            Assert.Equal(preset.Properties.CrownDiameter, 2 * across, 1);
+            var points = Points(Tree.Generate(preset.Properties, 1));
+            Assert.Equal(preset.Properties.Height, points.Max(point => point.Up), 6);
+            Assert.Equal(preset.Properties.CrownDiameter, 2 * points.Max(point => point.Across), 1);
         }
     }
 
     [Fact]
     public void GenerateHonoursStatedCrownBaseAndTrunkDiameter()
     {
-        var mesh = Tree.Generate(new TreeProperties { CrownBaseHeight = 4, TrunkDiameter = 0.5, TrunkKink = 0 }, 2);
-        var points = Enumerable.Range(0, mesh.Vertices.Length / 3).Select(v => (
-            Across: Math.Sqrt(Math.Pow(mesh.Vertices[v * 3], 2) + Math.Pow(mesh.Vertices[v * 3 + 1], 2)),
-            Up: mesh.Vertices[v * 3 + 2])).ToList();
+        var points = Points(Tree.Generate(new TreeProperties { CrownBaseHeight = 4, TrunkDiameter = 0.5, TrunkKink = 0 }, 2));
         // Round the trunk, nothing between the ground ring and the first fork, where the trunk is as thick as stated.
         Assert.InRange(points.Where(point => point.Across < 0.5 && point.Up > 1e-9).Min(point => point.Up), 3.8, 4);
         Assert.Equal(0.25, points.Where(point => Math.Abs(point.Up - 4) < 1e-9).Max(point => point.Across), 6);
