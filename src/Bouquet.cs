@@ -143,7 +143,7 @@ namespace Bouquet
     protected override void SolveInstance(IGH_DataAccess data)
     {
       // The preset is the base values; each input wired in overrides one field.
-      var properties = _preset is null ? new TreeProperties() : TreePreset.Find(_preset)!.Item1.Properties;
+      var properties = _preset is null ? new TreeProperties() : TreePreset.Find(_preset).Preset!.Properties;
       var value = 0.0;
       var whole = 0;
       var flag = false;
@@ -228,7 +228,7 @@ namespace Bouquet
     {
       var name = source is GH_String text ? text.Value : source as string;
       if (string.IsNullOrWhiteSpace(name)) return false;
-      var preset = TreePreset.Find(name).Item1;
+      var preset = TreePreset.Find(name).Preset;
       if (preset is null) return false;
       Value = preset.Properties;
       return true;
