@@ -81,7 +81,7 @@ namespace Bouquet
 
       // How many model units make one metre.
       var doc = RhinoDoc.ActiveDoc;
-      var metres = doc is null ? 1.0 : RhinoMath.UnitScale(Rhino.UnitSystem.Meters, doc.ModelUnitSystem);
+      var metres = doc is null ? 1.0 : RhinoMath.UnitScale(UnitSystem.Meters, doc.ModelUnitSystem);
       Message = Params.Input[1].SourceCount == 0 && goo.Value.Name.Length > 0 ? goo.Value.Name : null;
       data.SetData(0, Tree.Generate(goo.Value, seed).ToRhinoMesh(plane, metres));
     }
@@ -245,7 +245,7 @@ namespace Bouquet
       return false;
     }
 
-    public override bool Write(GH_IO.Serialization.GH_IWriter writer)
+    public override bool Write(GH_IWriter writer)
     {
       if (Value is { } properties)
       {
@@ -288,7 +288,7 @@ namespace Bouquet
       return base.Write(writer);
     }
 
-    public override bool Read(GH_IO.Serialization.GH_IReader reader)
+    public override bool Read(GH_IReader reader)
     {
       if (reader.ItemExists("height"))
         Value = new TreeProperties
