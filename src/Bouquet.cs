@@ -427,12 +427,12 @@ namespace Bouquet
       for (var leaf = 0; leaf < tree.LeafFaces.Count; leaf++)
       {
         var face = tree.LeafFaces[leaf];
-        var inner = tree.LeafShades[leaf] * properties.ColorVariation;
+        var toward = tree.LeafShades[leaf] * properties.ColorVariation;
         var tint = new[]
         {
-          Blend(properties.FoliageColor.R, properties.HighlightColor.R, inner),
-          Blend(properties.FoliageColor.G, properties.HighlightColor.G, inner),
-          Blend(properties.FoliageColor.B, properties.HighlightColor.B, inner),
+          Blend(properties.FoliageColor.R, properties.HighlightColor.R, toward),
+          Blend(properties.FoliageColor.G, properties.HighlightColor.G, toward),
+          Blend(properties.FoliageColor.B, properties.HighlightColor.B, toward),
           LeafAlpha,
         };
         foreach (var index in new[] { face.A, face.B, face.C })

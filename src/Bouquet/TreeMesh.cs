@@ -32,7 +32,7 @@ public sealed record TreeMesh
         for (int p = 0; p < Colors.Length; p += 4)
         {
             mesh.VertexColors.Add(Color.FromArgb(
-                colors[p + 3], colors[p], colors[p + 1], colors[p + 2]));
+                Colors[p + 3], Colors[p], Colors[p + 1], Colors[p + 2]));
         }
         for (int p = 0; p < Faces.Length; p += 4)
         {
